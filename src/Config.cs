@@ -1,0 +1,24 @@
+using System;
+using System.Reflection;
+
+namespace FartMac
+{
+    public static class Config
+    {
+        public const string Site = "https://site.example";
+        /// <summary>Clé publique de vérification du jeton de licence.</summary>
+        public const string LicensePublicKey = "q7YBXG1fMXcOcohVHy6rus7f86WPfvzAwzOrpP38Meo=";
+        /// <summary>Installeur Windows.</summary>
+        public const string Telechargement =
+            "https://site.example/download/FartMac-Setup.exe";
+
+        /// <summary>
+        /// Major.minor.build from the assembly version, sent in the User-Agent.
+        /// </summary>
+        public static string Version =>
+            Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
+
+        /// <summary>Page compte, préfixée par la langue du site.</summary>
+        public static string Account => Site + Langue.SitePrefix + "/account";
+    }
+}
