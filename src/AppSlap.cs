@@ -384,7 +384,7 @@ namespace FartMac
                 using (var http = new HttpClient())
                 {
                     var ser = new JavaScriptSerializer();
-                    string json = await http.GetStringAsync("https://fartmac.example/api/v1/version");
+                    string json = await http.GetStringAsync(Config.Site + "/api/v1/version");
                     var racine = ser.Deserialize<System.Collections.Generic.Dictionary<string, object>>(json);
                     object o;
                     var win = racine.TryGetValue("windows", out o) ? o as System.Collections.Generic.Dictionary<string, object> : null;
@@ -430,7 +430,7 @@ namespace FartMac
                 {
                     // Each menu item captures its own enum value.
                     var s2 = s;
-                    Item(Txt.T(s == Sensibilite.Faible ? "Low" : s == Sensibilite.Moyenne ? "Medium" : "High"),
+                    Item(Txt.T(s == Sensibilite.Basse ? "Low" : s == Sensibilite.Moyenne ? "Medium" : "High"),
                         () => { detecteur.Sensibilite = s2; ConstruireMenu(); }, detecteur.Sensibilite == s2, sens.DropDownItems);
                 }
                 // Random intensity between 0.2 and 1.0.
@@ -454,7 +454,7 @@ namespace FartMac
             Item(Txt.T("Launch at startup"), () => { Installation.Demarrage = !Installation.Demarrage; Reglages.Set("demarrageChoisi", "1"); ConstruireMenu(); }, Installation.Demarrage);
             if (majDisponible != null)
                 Item(Txt.T("⬆️ Update {0} available…", (object)majDisponible),
-                    () => Ouvrir("https://fartmac.example/download/FartMac-Setup.exe"));
+                    () => Ouvrir(Config.Telechargement));
             Item(Txt.T("About FartMac"), APropos);
             if (Installation.EstInstalle) Item(Txt.T("Uninstall FartMac…"), () => Installation.Desinstaller(false));
             Item(Txt.T("Quit"), Quitter);

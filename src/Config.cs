@@ -5,7 +5,7 @@ namespace FartMac
 {
     public static class Config
     {
-        public const string Site = "https://site.example";
+        public static readonly string Site = Environment.GetEnvironmentVariable("FARTMAC_SITE") ?? "https://site.example";
         /// <summary>Clé publique de vérification du jeton de licence.</summary>
         public const string LicensePublicKey = "q7YBXG1fMXcOcohVHy6rus7f86WPfvzAwzOrpP38Meo=";
         /// <summary>Installeur Windows.</summary>

@@ -24,7 +24,7 @@ namespace FartMac
         const string Run = @"Software\Microsoft\Windows\CurrentVersion\Run";
         const string Desinst = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\FartMac";
 
-        static string Actuel => System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
+        static string Actuel => Application.ExecutablePath;
         /// <summary>
         /// Full paths are compared without regard to case, because Windows paths are
         /// case-insensitive.

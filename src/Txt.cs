@@ -141,7 +141,7 @@ internal static class Txt
     /// same position. Codes are compared exactly against Langue.Code, so a code in another case or
     /// with a region suffix finds no match and gets English.
     /// </summary>
-    static readonly string[] Ordre={"fr","es","de","it","pt","ja","zh"};
+    internal static readonly string[] Ordre={"fr","es","de","it","pt","ja","zh"};
     public static string T(string s)
     {
         // IndexOf returns -1 when the current code is not one of the seven, and the guard below
@@ -165,5 +165,14 @@ internal static class Txt
     /// or %ld meant as plain text, changes the result or makes string.Format throw FormatException.
     /// </summary>
     public static string T(string s, object a) { return string.Format(T(s).Replace("%@","{0}").Replace("%ld","{0}"), a); }
+}
+/// <summary>
+/// Interface language: the two-letter code of the UI culture when Txt has that language, else "en".
+/// </summary>
+public static class Langue
+{
+    public static string Code { get { string c=System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName; return Array.IndexOf(Txt.Ordre,c)>=0?c:"en"; } }
+    /// <summary>English pages sit at the site's root, the others under their code.</summary>
+    public static string SitePrefix => Code=="en"?"":"/"+Code;
 }
 }
