@@ -106,7 +106,11 @@ namespace FartMac.Tests
             Assert.True(Installation.Demarrage);
             Assert.True(((ToolStripMenuItem)Menu[3]).Checked);
 
+            // The close box only hides the one window; the tray brings it back.
+            F.Close();
+            Assert.False(F.Visible || F.IsDisposed);
             Menu[0].PerformClick();
+            Assert.True(F.Visible);
             Assert.Equal(Etape.Paywall, F.Etape);
         }
 

@@ -76,7 +76,9 @@ namespace FartMac.Tests
         public void Les_evenements_arrivent_une_fois()
         {
             string journal = Environment.GetEnvironmentVariable("FARTMAC_SERVER_LOG");
-            int Compte(string e) => File.ReadAllLines(journal).Count(l => l.StartsWith("event " + e + " u=" + LicenseManager.InstallId));
+            // The install id exists before any event, as AppSlap asks for the prices first.
+            string u = LicenseManager.InstallId;
+            int Compte(string e) => File.ReadAllLines(journal).Count(l => l.StartsWith("event " + e + " u=" + u + " "));
             Reglages.Set("ouverture", null);
             LicenseManager.Ouverture();
             LicenseManager.Ouverture();
