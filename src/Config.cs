@@ -5,6 +5,7 @@ namespace FartMac
 {
     public static class Config
     {
+        /// <summary>The vendor's server, read once at start; FARTMAC_SITE points a run at another one.</summary>
         public static readonly string Site = Environment.GetEnvironmentVariable("FARTMAC_SITE") ?? "https://site.example";
         /// <summary>Clé publique de vérification du jeton de licence.</summary>
         public const string LicensePublicKey = "q7YBXG1fMXcOcohVHy6rus7f86WPfvzAwzOrpP38Meo=";
