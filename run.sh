@@ -40,7 +40,7 @@ test)
     unset DISPLAY
     ecran
     # The tests install, register and uninstall: a home of their own keeps that off the user's.
-    HOME="$tmp" dotnet test tests/FartMac.Tests.csproj --no-build ${FILTRE:+--filter "$FILTRE"}
+    HOME="$tmp" dotnet test tests/FartMac.Tests.csproj --no-build
     ;;
 start)
     shift

@@ -122,12 +122,7 @@ namespace FartMac
 
         string PrixDe(string plan) => Prix != null && Prix.TryGetValue(plan, out var p) ? p : null;
 
-        Label Titre(string t)
-        {
-            var l = Texte(t);
-            l.Font = new Font(Font.FontFamily, 16, FontStyle.Bold);
-            return l;
-        }
+        void Titre(string t) => Texte(t).Font = new Font(Font.FontFamily, 16, FontStyle.Bold);
 
         Label Texte(string t)
         {

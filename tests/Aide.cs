@@ -19,6 +19,7 @@ namespace FartMac.Tests
     /// </summary>
     public abstract class AvecAppli : IDisposable
     {
+        protected const string Cle = "FTM-ABCD-EFGH-IJKL-MNOP-QRST-UVWX";
         protected AppSlap App;
         protected Fenetre F;
 

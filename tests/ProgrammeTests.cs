@@ -13,8 +13,6 @@ namespace FartMac.Tests
 {
     public class ProgrammeTests : AvecAppli
     {
-        const string Cle = "FTM-ABCD-EFGH-IJKL-MNOP-QRST-UVWX";
-
         static string Valeur(string cle, string nom) { using (var k = Registry.CurrentUser.OpenSubKey(cle)) return k?.GetValue(nom) as string; }
 
         [Fact]

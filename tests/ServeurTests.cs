@@ -11,8 +11,6 @@ namespace FartMac.Tests
     /// <summary>Against the vendor's server stand-in that run.sh starts (default prices, version 9.9.9).</summary>
     public class ServeurTests : AvecAppli
     {
-        const string Cle = "FTM-ABCD-EFGH-IJKL-MNOP-QRST-UVWX";
-
         static byte[] Hex(string h) => Enumerable.Range(0, h.Length / 2).Select(i => Convert.ToByte(h.Substring(2 * i, 2), 16)).ToArray();
 
         [Fact]
