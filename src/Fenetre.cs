@@ -76,6 +76,7 @@ namespace FartMac
                 case Etape.Essai:
                     Titre(Txt.T("Now slap your PC!"));
                     Texte(Txt.T("Knock on the case or the desk, close to the mic."));
+                    if (MicroBloque) { Texte(Txt.T("The microphone is blocked. Allow it in Settings → Privacy → Microphone.")); Bouton(Txt.T("Open Settings"), OuvrirReglagesMicro); }
                     Texte(Txt.T("Waiting for a slap…"));
                     Bouton(Txt.T("See the plans"), VoirOffres);
                     break;

@@ -300,6 +300,9 @@ namespace FartMac
         /// <summary>Événement anonyme, jamais bloquant, un échec n'impacte rien</summary>
         public static void Evenement(string e)
         {
+            // Read here, not on the pool thread: under Mono a registry read that runs beside the
+            // UI thread's own reads and writes can miss a value, and a missed id is replaced.
+            string u = InstallId;
             System.Threading.Tasks.Task.Run(async () =>
             {
                 try
@@ -308,7 +311,7 @@ namespace FartMac
                     {
                         ["e"] = e,
                         ["src"] = "win",
-                        ["u"] = InstallId,
+                        ["u"] = u,
                         ["lang"] = Langue.Code,
                     });
                 }

@@ -14,6 +14,18 @@ using Xunit;
 namespace FartMac.Tests
 {
     /// <summary>
+    /// Posts to a control of the thread that makes it. Mono's WindowsFormsSynchronizationContext posts to the
+    /// thread that used it first, and xunit may run a later test on another thread, which never pumps it.
+    /// </summary>
+    sealed class ContexteUI : SynchronizationContext
+    {
+        readonly Control cible = new Control();
+        public ContexteUI() => cible.CreateControl();
+        public override void Post(SendOrPostCallback d, object etat) => cible.BeginInvoke(d, etat);
+        public override void Send(SendOrPostCallback d, object etat) => cible.Invoke(d, etat);
+    }
+
+    /// <summary>
     /// Starts AppSlap as Program does, on a fresh settings key, and drives it through its window and
     /// tray menu; the microphone is the audio stand-in reading the file named in WINMM_IN.
     /// </summary>
@@ -37,7 +49,8 @@ namespace FartMac.Tests
         protected void Demarrer(string micro = null)
         {
             Environment.SetEnvironmentVariable("WINMM_IN", micro);
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            SynchronizationContext.SetSynchronizationContext(new ContexteUI());
             App = new AppSlap();
             F = Application.OpenForms.OfType<Fenetre>().Last();
         }

@@ -40,6 +40,7 @@ namespace FartMac.Tests
             Assert.Equal(Etape.Essai, F.Etape);
             Assert.False(F.MicroBloque);
             Assert.Contains("Now slap your PC!", Textes);
+            Assert.DoesNotContain("Open Settings", Textes);
         }
 
         [Fact]
@@ -52,8 +53,7 @@ namespace FartMac.Tests
             Demarrer("/nonexistent/micro.raw");
             Cliquer("Let's go →");
             Assert.True(F.MicroBloque);
-            F.Etape = Etape.Intro;
-            F.Afficher();
+            Assert.Equal(Etape.Essai, F.Etape);
             Assert.Contains("The microphone is blocked. Allow it in Settings → Privacy → Microphone.", Textes);
             Assert.Contains("Open Settings", Textes);
         }

@@ -52,9 +52,9 @@ namespace FartMac.Tests
             Dispose();
 
             // An order the server doesn't know ends the polling and goes back to the paywall.
+            // Its first poll may already be answered when the start returns: the paywall, not the intro, shows it was resumed.
             lm.Commande = new Commande { License = "lic_inconnue", Claim = "x", Url = c.Url, Date = DateTime.UtcNow };
             Demarrer();
-            Assert.Equal(Etape.Paiement, F.Etape);
             Assert.True(Attendre(() => F.Etape == Etape.Paywall));
             Assert.Null(lm.Commande);
         }
