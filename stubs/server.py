@@ -28,7 +28,7 @@ def main():
             self.send_response(code)
             self.send_header("Content-Type", "application/json")
             self.send_header("Content-Length", str(len(data)))
-            # Said aloud: without it, Mono's HttpClient may send its next request on this closed connection.
+            # The connection closes after each answer; unless told, Mono's HttpClient may send its next request on it.
             self.send_header("Connection", "close")
             self.end_headers()
             self.wfile.write(data)

@@ -22,7 +22,6 @@ namespace FartMac.Tests
         readonly Control cible = new Control();
         public ContexteUI() => cible.CreateControl();
         public override void Post(SendOrPostCallback d, object etat) => cible.BeginInvoke(d, etat);
-        public override void Send(SendOrPostCallback d, object etat) => cible.Invoke(d, etat);
     }
 
     /// <summary>
