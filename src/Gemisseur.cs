@@ -102,7 +102,7 @@ namespace FartMac
                     }
                 }
             }
-            catch { }
+            catch { nouveau.Clear(); }
             perso = nouveau;
         }
 

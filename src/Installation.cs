@@ -171,6 +171,9 @@ namespace FartMac
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
                 {
                     FileName = "cmd.exe",
+                    // Not the inherited folder: the Start-menu shortcut starts the app inside the
+                    // folder to remove, and a shell standing in it can't remove it.
+                    WorkingDirectory = Path.GetTempPath(),
                     Arguments = $"/c timeout /t 2 /nobreak >nul & rmdir /s /q \"{Dossier}\"",
                     CreateNoWindow = true, UseShellExecute = false,
                     WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden,

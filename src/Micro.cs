@@ -120,7 +120,9 @@ namespace FartMac
                 annonce = true;
 
                 var tampon = new short[Taille];
-                while (!arret)
+                // A later Demarrer clears the flag and replaces fil, so a thread that was stopped
+                // leaves once it is no longer the current capture thread.
+                while (!arret && fil == Thread.CurrentThread)
                 {
                     // The 200 ms timeout lets the stop flag be checked even when no buffer
                     // completes.
@@ -145,6 +147,8 @@ namespace FartMac
             {
                 if (!annonce)
                     demarre(false);
+                else
+                    EnMarche = false;
             }
             finally
             {

@@ -9,7 +9,8 @@ namespace FartMac
 {
     static class Program
     {
-        private const string NomTube = "FartMac-ui";
+        // One pipe per session, like the Local\ mutex, so each logged-on user reaches their own copy.
+        private static readonly string NomTube = "FartMac-ui-" + Process.GetCurrentProcess().SessionId;
 
         [STAThread]
         static void Main(string[] args)

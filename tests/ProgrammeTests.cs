@@ -56,6 +56,30 @@ namespace FartMac.Tests
             Assert.Equal(Etape.Essai, F.Etape);
             Assert.Contains("The microphone is blocked. Allow it in Settings → Privacy → Microphone.", Textes);
             Assert.Contains("Open Settings", Textes);
+            Dispose();
+            Reinitialiser();
+
+            var langue = CultureInfo.CurrentUICulture;
+            CultureInfo.CurrentUICulture = new CultureInfo("ja-JP");
+            try { Demarrer(); Assert.Contains("PC を平手打ちするとおならします。設定は 10 秒で終わります。", Textes); }
+            finally { CultureInfo.CurrentUICulture = langue; }
+        }
+
+        [Fact]
+        public void Le_micro_arrete_puis_relance_entend_chaque_coup_une_fois()
+        {
+            Demarrer(Coups(0.3));
+            var micro = new Micro();
+            int cretes = 0;
+            micro.OnCrete = _ => cretes++;
+            Assert.True(micro.Demarrer());
+            // Restarted before the stopped thread wakes: it would hear the knock from its own device too.
+            micro.Arreter();
+            Assert.True(micro.Demarrer());
+            Assert.True(Attendre(() => cretes > 0));
+            Attendre(() => cretes > 1, 1000);
+            micro.Arreter();
+            Assert.Equal(1, cretes);
         }
 
         [Fact]
