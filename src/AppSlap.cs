@@ -65,8 +65,8 @@ namespace FartMac
             f = new Fenetre { AMicro = Micro.Present };
 
             string[] emojis = { "😌", "😳", "😫", "💨" };
-            visages = new Icon[4];
-            for (int i = 0; i < 4; i++) visages[i] = Visage(emojis[i]);
+            visages = new Icon[emojis.Length];
+            for (int i = 0; i < emojis.Length; i++) visages[i] = Visage(emojis[i]);
 
             icone = new NotifyIcon { Icon = visages[0], Text = "FartMac", Visible = true };
             icone.MouseClick += (s, e) =>
@@ -428,10 +428,8 @@ namespace FartMac
                 sens.Enabled = true;
                 foreach (Sensibilite s in System.Enum.GetValues(typeof(Sensibilite)))
                 {
-                    // Each menu item captures its own enum value.
-                    var s2 = s;
                     Item(Txt.T(s == Sensibilite.Basse ? "Low" : s == Sensibilite.Moyenne ? "Medium" : "High"),
-                        () => { detecteur.Sensibilite = s2; ConstruireMenu(); }, detecteur.Sensibilite == s2, sens.DropDownItems);
+                        () => { detecteur.Sensibilite = s; ConstruireMenu(); }, detecteur.Sensibilite == s, sens.DropDownItems);
                 }
                 // Random intensity between 0.2 and 1.0.
                 Item(Txt.T("Test a fart"), () => gemisseur.Gemir(new Random().NextDouble() * 0.8 + 0.2));
@@ -453,7 +451,7 @@ namespace FartMac
             m.Items.Add(new ToolStripSeparator());
             Item(Txt.T("Launch at startup"), () => { Installation.Demarrage = !Installation.Demarrage; Reglages.Set("demarrageChoisi", "1"); ConstruireMenu(); }, Installation.Demarrage);
             if (majDisponible != null)
-                Item(Txt.T("⬆️ Update {0} available…", (object)majDisponible),
+                Item(Txt.T("⬆️ Update {0} available…", majDisponible),
                     () => Ouvrir(Config.Telechargement));
             Item(Txt.T("About FartMac"), APropos);
             if (Installation.EstInstalle) Item(Txt.T("Uninstall FartMac…"), () => Installation.Desinstaller(false));

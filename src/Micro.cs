@@ -194,9 +194,7 @@ namespace FartMac
             moyenne = moyenne * 0.95f + pic * 0.05f;
             if (crete && OnCrete != null)
             {
-                // Copied into a local so the posted lambda keeps this buffer's value.
-                float force = pic;
-                ui.Post(_ => OnCrete?.Invoke(force), null);
+                ui.Post(_ => OnCrete?.Invoke(pic), null);
             }
         }
     }
