@@ -175,12 +175,12 @@ namespace FartMac
             if (ModePets) return ChoisirPet(candidats, niveau, serieRapide, final);
             // "proche" phrases only become eligible deep in a streak: at least 4 taps and
             // excitation of at least 0.85.
-            var ordinaires = candidats.Where(s => s.Phrase != null && (s.Phrase != "proche" || serie >= 4 && Excitation >= 0.85)).ToList();
-            var sauvages = candidats.Where(s => s.Phrase == null).ToList();
+            var phrases = candidats.Where(s => s.Phrase != null && (s.Phrase != "proche" || serie >= 4 && Excitation >= 0.85)).ToList();
+            var sansPhrase = candidats.Where(s => s.Phrase == null).ToList();
             // After a phrase, the next pick is a phrase only 25 % of the time, against 70 %
             // otherwise, so phrases rarely come back to back.
-            bool alt = ordinaires.Count > 0 && hasard.NextDouble() < (dernierEtaitPhrase ? 0.25 : 0.7);
-            var reserve = final ? candidats : alt ? ordinaires : (sauvages.Count > 0 ? sauvages : candidats);
+            bool alt = phrases.Count > 0 && hasard.NextDouble() < (dernierEtaitPhrase ? 0.25 : 0.7);
+            var reserve = final ? candidats : alt ? phrases : (sansPhrase.Count > 0 ? sansPhrase : candidats);
             var choix = reserve.Select(s =>
             {
                 // Each candidate gets a random base score from 0 to 1.2 and penalties are
